@@ -85,7 +85,7 @@ namespace Microsoft.JScript
         public static void JScriptImport(string name, VsaEngine engine)
         {
             Package.JScriptPackage(name, engine);
-            foreach (var type in engine.Assemblies.SelectMany(a => a.GetExportedTypes()).Where(t => t.Namespace == name && !t.IsNested))
+            foreach (var type in engine.Types[name])
                 if (!engine.Js.Global.HasProperty(type.Name))
                     engine.Js.SetValue(type.Name, type);
         }
@@ -213,14 +213,14 @@ namespace Microsoft.JScript.Vsa
 {
     public class VsaEngine
     {
-        internal readonly Assembly[] Assemblies;
+        internal readonly ILookup<string, Type> Types;
         internal readonly Engine Js;
         internal readonly JsValue Evaluator;
         readonly Stack<ScriptObject> scopes = new Stack<ScriptObject>();
 
         VsaEngine(Assembly[] assemblies)
         {
-            Assemblies = assemblies;
+            Types = assemblies.SelectMany(a => a.GetExportedTypes()).Where(t => !t.IsNested).ToLookup(t => t.Namespace);
             Js = new Engine(options => { options.AllowClr(assemblies); options.Interop.AllowSystemReflection = true; });
             Evaluator = Js.Evaluate("(function () { with (this) return eval(arguments[0]); })");
         }
