@@ -156,7 +156,7 @@ namespace CYREVO.Config
                             throw new ArgumentNullException();
                         }
 
-                        intVal = (int) GlobalObject.parseInt(VarValue, Microsoft.JScript.Missing.Value);
+                        intVal = checked((int) GlobalObject.parseInt(VarValue, Microsoft.JScript.Missing.Value));
                         this.LogMessage(VarName + " [INT] = " + intVal.ToString());
                     }
                     catch (Exception ex)
@@ -217,8 +217,10 @@ namespace CYREVO.Config
                             throw new ArgumentNullException("Encountered database variable type when OleDb Connection was not initialized");
                         }
 
-                        OleDbCommand cmd = new OleDbCommand(Convert.ToString(VarValue, true), this.Connection);
-                        objVal = cmd.ExecuteScalar();
+                        using (OleDbCommand cmd = new OleDbCommand(Convert.ToString(VarValue, true), this.Connection))
+                        {
+                            objVal = cmd.ExecuteScalar();
+                        }
                         this.LogMessage(VarName + " [DATABASE] = " + Convert.ToString(objVal, true));
                     }
                     catch (Exception ex)

@@ -20,7 +20,7 @@ namespace System.Data.OleDb
         }
     }
 
-    public class OleDbCommand
+    public class OleDbCommand : IDisposable
     {
         readonly DbCommand command;
 
@@ -33,6 +33,11 @@ namespace System.Data.OleDb
         public object ExecuteScalar()
         {
             return command.ExecuteScalar();
+        }
+
+        public void Dispose()
+        {
+            command.Dispose();
         }
     }
 }
