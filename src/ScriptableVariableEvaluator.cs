@@ -6,13 +6,13 @@ public class GlobalScript : GlobalScope
 {
     // Methods
     public GlobalScript(GlobalScope e)
-        : base(e, ((ScriptObject)e).engine)
+        : base(e, e.engine)
     {
     }
 
     public object RegisterImports()
     {
-        this.engine.PushScriptObject((ScriptObject)this);
+        this.engine.PushScriptObject(this);
         Import.JScriptImport("System", this.engine);
         Import.JScriptImport("System.IO", this.engine);
         Import.JScriptImport("System.Web", this.engine);
@@ -78,7 +78,7 @@ namespace CYREVO.Config
             object objVal = DBNull.Value;
 
             // Expose the parameters to evaluated script expressions
-            StackFrame.PushStackFrameForMethod((object)this, new JSLocalField[] {
+            StackFrame.PushStackFrameForMethod(this, new JSLocalField[] {
                 new JSLocalField("VarName", typeof(string).TypeHandle, 0), 
                 new JSLocalField("VarType", typeof(string).TypeHandle, 1), 
                 new JSLocalField("VarValue", typeof(object).TypeHandle, 2), 
@@ -135,7 +135,7 @@ namespace CYREVO.Config
                         }
                         else
                         {
-                            blnVal = GlobalObject.Boolean.Invoke((object)GlobalObject.parseInt(VarValue, Microsoft.JScript.Missing.Value));
+                            blnVal = GlobalObject.Boolean.Invoke(GlobalObject.parseInt(VarValue, Microsoft.JScript.Missing.Value));
                         }
 
                         this.LogMessage(VarName + " [BOOL] = " + (blnVal ? "true" : "false"));
@@ -176,7 +176,7 @@ namespace CYREVO.Config
                         }
 
                         sngVal = (float) GlobalObject.parseFloat(VarValue);
-                        this.LogMessage(VarName + " [FLOAT] = " + Convert.ToString((double)sngVal));
+                        this.LogMessage(VarName + " [FLOAT] = " + Convert.ToString(sngVal));
                     }
                     catch (Exception ex)
                     {
@@ -194,7 +194,7 @@ namespace CYREVO.Config
                             throw new ArgumentNullException();
                         }
 
-                        dtmVal = (DateTime) Convert.Coerce2((object)GlobalObject.Date.CreateInstance(new object[] { VarValue }), TypeCode.DateTime, true);
+                        dtmVal = (DateTime) Convert.Coerce2(GlobalObject.Date.CreateInstance(new object[] { VarValue }), TypeCode.DateTime, true);
                         this.LogMessage(VarName + " [DATE] = " + dtmVal.ToString());
                     }
                     catch (Exception ex)
@@ -262,7 +262,7 @@ namespace CYREVO.Config
         {
             try
             {
-                if (Convert.ToBoolean((object)this.LogFile, true))
+                if (Convert.ToBoolean(this.LogFile, true))
                 {
                     this.LogFile.WriteLine(Message);
                 }
