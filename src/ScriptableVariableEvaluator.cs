@@ -186,7 +186,7 @@ namespace CYREVO.Config
                 }
                 else if ((string.Compare(VarType, "DATE", true) == 0) || (string.Compare(VarType, "DATETIME", true) == 0))
                 {
-                    DateTime dtmVal = new DateTime(0L);
+                    DateTime dtmVal = DateTime.MinValue;
                     try
                     {
                         if (Equality.JScriptEquals(VarValue, DBNull.Value))
