@@ -53,10 +53,6 @@ namespace CYREVO.Config
         private VsaEngine engine;
 
         // Methods
-        static VariableEvaluator()
-        {
-        }
-
         public VariableEvaluator()
         {
             this.InitializeFields();
