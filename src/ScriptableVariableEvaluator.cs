@@ -5,8 +5,8 @@ using Microsoft.JScript;
 public class GlobalScript : GlobalScope
 {
     // Methods
-    public GlobalScript(GlobalScope e)
-        : base(e, e.engine)
+    public GlobalScript(GlobalScope parent)
+        : base(parent, parent.engine)
     {
     }
 
