@@ -171,7 +171,7 @@ namespace Microsoft.JScript
     {
         public bool Invoke(object arg)
         {
-            return TypeConverter.ToBoolean(Convert.ToJs(arg));
+            return Convert.ToBoolean(arg, true);
         }
     }
 
@@ -179,7 +179,7 @@ namespace Microsoft.JScript
     {
         public string Invoke(object arg)
         {
-            return TypeConverter.ToString(Convert.ToJs(arg));
+            return Convert.ToString(arg, true);
         }
     }
 
